@@ -19,14 +19,6 @@ public enum RenameRuleType
     DeleteRange
 }
 
-/// <summary>大小写转换类型</summary>
-public enum CaseType
-{
-    Upper,
-    Lower,
-    Title
-}
-
 /// <summary>批量改名规则配置</summary>
 public class RenameRule
 {

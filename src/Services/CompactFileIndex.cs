@@ -181,9 +181,9 @@ public partial class CompactFileIndex
         var folderId = _folders.GetOrAdd(folder);
         var nameId = _names.GetOrAdd(name);
 
-        // Bit 0 holds the directory flag and bits 1 to 3 hold the file type, so only type values 0
-        // to 7 survive. For example, a file of type 5 packs as 5 << 1 = 10 (binary 1010).
-        byte flags = (byte)((isDir ? 1 : 0) | (((int)fileType & 7) << 1));
+        // Bit 0 holds the directory flag and bits 1 to 4 hold the file type, so type values 0 to
+        // 15 survive. For example, a file of type 5 packs as 5 << 1 = 10 (binary 1010).
+        byte flags = (byte)((isDir ? 1 : 0) | (((int)fileType & 15) << 1));
 
         if (_recordCount >= _records.Length)
         {
@@ -326,7 +326,7 @@ public partial class CompactFileIndex
         var matches = new List<int>(Math.Min(maxResults, 1024));
 
         // 快速路径：二字节索引加速 2+ 字符子串搜索（Contains 模式，不区分大小写）
-        if (!matchCase && mode == SearchMode.Contains && !matchPath)
+        if (!matchCase && mode == SearchMode.Fuzzy && !matchPath)
         {
             List<int> candidates;
             var nameArray = EnsureNameCache();

@@ -91,7 +91,7 @@ public partial class MainWindowViewModel : ObservableObject
     private bool _isScanning;
 
     [ObservableProperty]
-    private SearchMode _searchMode = SearchMode.Name;
+    private SearchMode _searchMode = SearchMode.Fuzzy;
 
     [ObservableProperty]
     private bool _matchCase;

@@ -84,7 +84,7 @@ public class PdfViewModel
 
                     // A fresh stream per page means each render reads the file from its start.
                     using var inputStream = File.OpenRead(inputPath);
-                    using var bitmap = Conversion.ToImage(inputStream, page: i, dpi: targetDpi);
+                    using var bitmap = Conversion.ToImage(inputStream, page: i, options: new RenderOptions(Dpi: targetDpi));
                     var w = bitmap.Width;
                     var h = bitmap.Height;
                     Log($"页面 {i + 1}: {w}x{h}");
@@ -379,7 +379,7 @@ public class PdfViewModel
         try
         {
             using var fs = File.OpenRead(filePath);
-            using var bitmap = Conversion.ToImage(fs, page: pageIndex, dpi: dpi);
+            using var bitmap = Conversion.ToImage(fs, page: pageIndex, options: new RenderOptions(Dpi: dpi));
             if (bitmap == null) return null;
             // The Skia bitmap is converted to System.Drawing through an in-memory PNG, which keeps
             // the rendering lossless.
