@@ -154,13 +154,17 @@ public partial class CompactFileIndex
     /// </summary>
     private string[] EnsureNameCache()
     {
-        if (_cachedNames != null) return _cachedNames;
+        // A cache of another length was built before records were added or removed, so it is
+        // built again rather than read past its end.
+        var cached = _cachedNames;
+        if (cached != null && cached.Length == _recordCount) return cached;
 
         lock (_cacheLock)
         {
             // Same double-check as the bigram index. The cache holds one lowercase name per record
             // that exists when it is built.
-            if (_cachedNames != null) return _cachedNames;
+            cached = _cachedNames;
+            if (cached != null && cached.Length == _recordCount) return cached;
             var cache = new string[_recordCount];
             for (int i = 0; i < _recordCount; i++)
                 cache[i] = _names.GetString(_records[i].NameId).ToLowerInvariant();
@@ -241,8 +245,47 @@ public partial class CompactFileIndex
         // duplicates.
         _folders.CopyFrom(folders);
         _names.CopyFrom(names);
-        _invertedIndex = null;
+        ResetSearchCaches();
         _isBuilt = false;
+    }
+
+    /// <summary>
+    /// Adds the items as records. A non-empty volume first drops that drive's records, so a
+    /// rescan replaces them. Runs under the cache lock and then drops the search caches, so the
+    /// next search builds them from the new records.
+    /// </summary>
+    public void ReplaceVolume(string volume, IEnumerable<FileItem> items)
+    {
+        lock (_cacheLock)
+        {
+            if (!string.IsNullOrEmpty(volume))
+            {
+                var key = volume.Substring(0, 1).ToUpperInvariant();
+                int kept = 0;
+                for (int i = 0; i < _recordCount; i++)
+                {
+                    var path = GetFilePath(i);
+                    if (path.Length >= 1 && path.Substring(0, 1).ToUpperInvariant() == key) continue;
+                    _records[kept++] = _records[i];
+                }
+                _recordCount = kept;
+                ScannedVolumes.Remove(key);
+            }
+            foreach (var f in items)
+                AddFile(f.Path, f.Size, f.ModifiedTime.ToUniversalTime(), f.IsDirectory, f.FileType);
+            ResetSearchCaches();
+        }
+    }
+
+    private void ResetSearchCaches()
+    {
+        lock (_cacheLock)
+        {
+            _invertedIndex = null;
+            _bigramIndex = null;
+            _unigramIndex = null;
+            _cachedNames = null;
+        }
     }
 
     /// <summary>
