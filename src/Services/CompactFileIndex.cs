@@ -361,7 +361,9 @@ public partial class CompactFileIndex
         var sq = QueryParser.ParseQuery(query, matchCase, matchPath);
 
         // 有高级语法时走高级搜索路径
-        if (sq.Terms.Count > 0 && (sq.Terms.Any(t => t.Functions.Count > 0 || !string.IsNullOrEmpty(t.Volume) || !string.IsNullOrEmpty(t.PathContains) || t.IsWildcard || t.IsRegex || t.IsExact || t.MatchPath) ) )
+        // Several terms (AND), OR groups and negation need the matcher too: the fast path below
+        // only looks for the whole query as one substring.
+        if (sq.OrGroups.Count > 0 || sq.Terms.Count > 1 || (sq.Terms.Count > 0 && (sq.Terms.Any(t => t.Functions.Count > 0 || !string.IsNullOrEmpty(t.Volume) || !string.IsNullOrEmpty(t.PathContains) || t.IsWildcard || t.IsRegex || t.IsExact || t.MatchPath || t.Negated) ) ))
             return SearchAdvanced(sq, fileType, maxResults);
 
         // With matchCase set, the query keeps its original case despite the variable name.
@@ -514,6 +516,8 @@ public partial class CompactFileIndex
         foreach (var term in query.Terms)
         {
             if (term.Negated) continue;
+            // Wildcard and function terms are no substring of the name: the full matcher decides.
+            if (term.IsWildcard || term.Functions.Count > 0) return true;
 
             // Regex keywords keep their case, but SafeRegexMatch is called with case-insensitive
             // matching anyway.
@@ -528,9 +532,9 @@ public partial class CompactFileIndex
                 return true;
         }
 
-        // With no plain terms (only OR groups or filters), every record goes on to the full
-        // matcher.
-        return query.Terms.Count == 0; // 只有类型过滤器等（无关键词），继续完整匹配
+        // With no positive terms (only OR groups or negated terms), every record goes on to the
+        // full matcher.
+        return query.Terms.All(t => t.Negated); // 无正向关键词，继续完整匹配
     }
 
     private void EnsureIndex()
