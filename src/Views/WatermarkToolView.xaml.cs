@@ -599,6 +599,7 @@ namespace LanriVik.Views
                 return;
             }
 
+            UpdateStyle();
             var preview = _vm.GenerateFlatWatermark(photo.FilePath, photo);
             if (preview != null)
             {
@@ -613,6 +614,7 @@ namespace LanriVik.Views
         {
             // This is read before branching because StartFlatMode checks it too.
             _vm.OverwriteMode = RbOverwrite.IsChecked == true;
+            _vm.OutputFormat = (CmbFormat.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
 
             // StartFlatMode is async void and not awaited. It does its own validation,
             // confirmation and button handling, so this method returns at once.
@@ -737,6 +739,8 @@ namespace LanriVik.Views
                 "覆盖模式将直接修改原文件，无法撤销！确定继续吗？",
                 "警告", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
+
+            UpdateStyle();
 
             _cts = new CancellationTokenSource();
             BtnStart.IsEnabled = false;
