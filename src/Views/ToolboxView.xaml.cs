@@ -2,6 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using LanriVik.ViewModels;
+using Microsoft.Win32;
 
 namespace LanriVik.Views;
 
@@ -57,4 +59,26 @@ public partial class ToolboxView : UserControl
 
     private void TabKml_Click(object sender, MouseButtonEventArgs e)
         => SelectTool(TabKml, TabKmlIndicator, TabKmlText, KmlPanel);
+
+    /// <summary>
+    /// Picks the base photo and the template file (an existing one or a new name), then opens the
+    /// calibration window over them.
+    /// </summary>
+    private void OpenGpsCalibration_Click(object sender, RoutedEventArgs e)
+    {
+        var photoDlg = new OpenFileDialog { Title = "选择底图", Filter = "图片 (*.jpg;*.jpeg;*.png;*.bmp)|*.jpg;*.jpeg;*.png;*.bmp" };
+        if (photoDlg.ShowDialog() != true) return;
+        var configDlg = new SaveFileDialog { Title = "选择或新建模板", Filter = "JSON (*.json)|*.json", FileName = "gps_template.json", OverwritePrompt = false };
+        if (configDlg.ShowDialog() != true) return;
+
+        var vm = new GpsPhotoViewModel();
+        try { vm.LoadTemplate(configDlg.FileName); }
+        catch (Exception ex) { MessageBox.Show("模板读取失败: " + ex.Message, "提示"); return; }
+        if (!vm.LoadPhoto(photoDlg.FileName)) { MessageBox.Show("无法读取图片", "提示"); return; }
+
+        var win = new GpsCalibrationWindow(vm, configDlg.FileName) { Owner = Window.GetWindow(this) };
+        win.ShowDialog();
+        vm.BasePhoto?.Dispose();
+        GpsStatusText.Text = win.IsSaved ? "模板已保存: " + configDlg.FileName : "模板未保存";
+    }
 }
