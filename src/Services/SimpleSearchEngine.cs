@@ -7,7 +7,7 @@ namespace LanriVik.Services;
 /// 搜索引擎：一个 CompactFileIndex 之上的 ISearchEngine。
 /// 缓存直接读写 CompactIndex 这个实例。
 /// </summary>
-public class SimpleSearchEngine : ISearchEngine
+public partial class SimpleSearchEngine : ISearchEngine
 {
     public CompactFileIndex CompactIndex { get; } = new();
 
@@ -58,8 +58,9 @@ public class SimpleSearchEngine : ISearchEngine
     public IReadOnlyList<FileItem> GetAllFilesSnapshot() => CompactIndex.GetAllFileItems();
 
     /// <summary>
-    /// Scans one drive off the UI thread and replaces its records. Returns the number of entries
-    /// found and whether the MFT was read (false: the folder walk was used).
+    /// Scans one drive off the UI thread and replaces its records. The MFT is read first; when that
+    /// fails the folders are walked. Returns the number of entries found and whether the MFT was read
+    /// (false: the folder walk was used).
     /// </summary>
     public Task<(int filesAdded, bool usedMft)> ScanVolumeAsync(string letter, IProgress<int>? progress,
         CancellationToken ct)
@@ -67,13 +68,15 @@ public class SimpleSearchEngine : ISearchEngine
         var volume = letter.Substring(0, 1).ToUpperInvariant();
         return Task.Run(() =>
         {
-            var items = WalkVolume(volume + ":\\", progress, ct);
+            var items = TryReadMft(volume, progress, ct);
+            var usedMft = items != null;
+            items ??= WalkVolume(volume + ":\\", progress, ct);
             ct.ThrowIfCancellationRequested();
             CompactIndex.ReplaceVolume(volume, items);
             ScannedVolumes.Add(volume);
             SettingsService.Instance.Settings.VolumeLastScan[volume] = DateTime.Now;
             SettingsService.Instance.Save();
-            return (items.Count, false);
+            return (items.Count, usedMft);
         }, ct);
     }
 
