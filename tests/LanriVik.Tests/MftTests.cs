@@ -42,5 +42,6 @@ public class MftTests
         Assert.False(usedMft);
         Assert.Equal(0, filesAdded);
         Assert.Contains("Q", engine.ScannedVolumes);
+        Assert.Contains("Q", SettingsService.Instance.Settings.VolumeLastScan.Keys);
     }
 }

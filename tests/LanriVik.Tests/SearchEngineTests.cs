@@ -91,15 +91,4 @@ public class SearchEngineTests
         Assert.Equal(DateTime.Parse("2024-03-01"), zip.ModifiedTime);
         IndexCacheService.Instance.ClearCache();
     }
-
-    [Fact]
-    public async Task ScanOfAMissingDriveFallsBackWithoutThrowing()
-    {
-        var e = Engine();
-        var (added, usedMft) = await e.ScanVolumeAsync("Q", null, CancellationToken.None);
-        Assert.Equal(0, added);
-        Assert.False(usedMft);
-        Assert.Contains("Q", SettingsService.Instance.Settings.VolumeLastScan.Keys);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => e.ScanVolumeAsync("Q", null, new CancellationToken(true)));
-    }
 }
