@@ -239,6 +239,8 @@ namespace LanriVik
             // 获取点击位置对应的 ListBoxItem
             var originalSource = e.OriginalSource as System.Windows.FrameworkElement;
             if (originalSource == null) return;
+            // A press on an item's delete button is left to the button's Click.
+            if (originalSource is Button || FindParent<Button>(originalSource) != null) return;
 
             var listBoxItem = FindParent<ListBoxItem>(originalSource);
             if (listBoxItem == null) return;

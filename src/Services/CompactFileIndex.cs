@@ -361,7 +361,9 @@ public partial class CompactFileIndex
         var sq = QueryParser.ParseQuery(query, matchCase, matchPath);
 
         // 有高级语法时走高级搜索路径
-        if (sq.Terms.Count > 0 && (sq.Terms.Any(t => t.Functions.Count > 0 || !string.IsNullOrEmpty(t.Volume) || !string.IsNullOrEmpty(t.PathContains) || t.IsWildcard || t.IsRegex || t.IsExact || t.MatchPath) ) )
+        // AND (several terms), OR groups and ! negation go there too, in the default fuzzy mode.
+        if (sq.Terms.Any(t => t.Functions.Count > 0 || !string.IsNullOrEmpty(t.Volume) || !string.IsNullOrEmpty(t.PathContains) || t.IsWildcard || t.IsRegex || t.IsExact || t.MatchPath)
+            || (mode == SearchMode.Fuzzy && (sq.OrGroups.Count > 0 || sq.Terms.Count > 1 || sq.Terms.Any(t => t.Negated))))
             return SearchAdvanced(sq, fileType, maxResults);
 
         // With matchCase set, the query keeps its original case despite the variable name.
@@ -511,9 +513,13 @@ public partial class CompactFileIndex
             pathLower = string.IsNullOrEmpty(folderLower) ? fileNameLower : $"{folderLower}\\{fileNameLower}";
         }
 
+        bool anyPlain = false;
         foreach (var term in query.Terms)
         {
-            if (term.Negated) continue;
+            // Function and wildcard keywords cannot be found as substrings; the full matcher
+            // decides them.
+            if (term.Negated || term.Functions.Count > 0 || term.IsWildcard) continue;
+            anyPlain = true;
 
             // Regex keywords keep their case, but SafeRegexMatch is called with case-insensitive
             // matching anyway.
@@ -530,7 +536,7 @@ public partial class CompactFileIndex
 
         // With no plain terms (only OR groups or filters), every record goes on to the full
         // matcher.
-        return query.Terms.Count == 0; // 只有类型过滤器等（无关键词），继续完整匹配
+        return !anyPlain; // 只有类型过滤器等（无关键词），继续完整匹配
     }
 
     private void EnsureIndex()

@@ -1,0 +1,86 @@
+using System.Text;
+using LanriVik.Models;
+using LanriVik.Resources;
+using LanriVik.Services;
+using LanriVik.ViewModels;
+using Xunit;
+
+namespace LanriVik.Tests;
+
+public class BatchSearchTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("batch").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static FileItem F(string path, int year) =>
+        new() { Path = path, Size = 100, ModifiedTime = new DateTime(year, 1, 1), FileType = SimpleSearchEngine.GetFileType(path) };
+
+    private BatchSearchViewModel Load(string csv, out int rows)
+    {
+        var engine = new SimpleSearchEngine();
+        // Forward slashes keep file names apart from folders on Linux as well.
+        engine.AddFiles(new[]
+        {
+            F("C:/docs/Report_2023.docx", 2023), F("D:/work/Report_final.pdf", 2022),
+            F("C:/law/Contract_a.pdf", 2020), F("C:/law/Contract_b.pdf", 2021),
+            F("D:/law/Contract_c.docx", 2019), F("E:/Contract_e.pdf", 2025),
+            F("C:/inv/Invoice.pdf", 2024), F("D:/inv/Invoice_march_2024.pdf", 2024), F("E:/Invoice_x.pdf", 2024),
+        });
+        engine.MarkBuilt();
+        var path = Path.Combine(_dir, "k.csv");
+        File.WriteAllText(path, csv, Encoding.UTF8);
+        var vm = new BatchSearchViewModel(engine);
+        rows = vm.LoadCsv(path);
+        return vm;
+    }
+
+    [Fact]
+    public async Task TemplateCsvSearchesEachKeywordWithItsDisksAndDedup()
+    {
+        // The rows BatchSearchView.DownloadTemplate_Click writes.
+        var vm = Load("Keyword,Disk,Dedup,Description\r\n" +
+            "Report,,No dedup,Example: files containing 'Report'\r\n" +
+            "Contract,C,D,Keep newest,Example: search C and D drives, keep newest per type\r\n" +
+            "Invoice,,Keep longest name,Example: keep file with longest name\r\n", out var rows);
+        Assert.Equal(3, rows);
+
+        await vm.SearchAsync();
+
+        string Names(string keyword) => string.Join("|", vm.Results.Where(r => r.Keyword == keyword).Select(r => r.Name).Order());
+        Assert.Equal("Report_2023.docx|Report_final.pdf", Names("Report"));
+        // E: is outside the row's disks; the newest .pdf and the only .docx stay.
+        Assert.Equal("Contract_b.pdf|Contract_c.docx", Names("Contract"));
+        Assert.Equal("Invoice_march_2024.pdf", Names("Invoice"));
+        Assert.All(vm.Results, r => Assert.EndsWith(r.Name, r.Path));
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("Keyword,Disk,Dedup,Description\r\n")]
+    public async Task CsvWithoutKeywordsFindsNothingAndSaysSo(string csv)
+    {
+        var vm = Load(csv, out var rows);
+        Assert.Equal(0, rows);
+
+        await vm.SearchAsync();
+
+        Assert.Empty(vm.Results);
+        Assert.Equal(Strings.Get("Batch.NoKeywords"), vm.StatusText);
+    }
+
+    [Fact]
+    public void QueryOperatorsReachTheMatcher()
+    {
+        var engine = new SimpleSearchEngine();
+        engine.AddFiles(new[] { F("C:/a/report.pdf", 2024), F("C:/a/temp report.txt", 2024), F("D:/b/plan.dwg", 2024) });
+        engine.MarkBuilt();
+        string Find(string q) => string.Join("|", engine.Search(q).Select(f => f.Name).Order());
+
+        Assert.Equal("report.pdf", Find("report pdf"));
+        Assert.Equal("plan.dwg|report.pdf|temp report.txt", Find("report|plan"));
+        Assert.Equal("plan.dwg|report.pdf", Find("!temp"));
+        Assert.Equal("plan.dwg", Find("*.dwg"));
+        Assert.Equal("report.pdf", Find("ext:pdf"));
+    }
+}
