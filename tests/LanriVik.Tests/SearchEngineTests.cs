@@ -60,12 +60,22 @@ public class SearchEngineTests
     public void SearchSeesFilesAddedLater()
     {
         var e = Engine();
-        Assert.Single(e.Search("report 2024"));
-        Assert.Single(e.Search("o", matchCase: true, fileType: FileType.Image));
+        Assert.Equal(2, e.Search("report").Count);
+        Assert.Single(e.Search("holiday", SearchMode.Exact));
         e.AddFiles(new[] { F(@"E:/more/report 2025.pdf", FileType.Pdf), F(@"E:/more/holiday2.jpg", FileType.Image) });
         Assert.Equal(3, e.Search("report").Count);
-        Assert.Equal(2, e.Search("o", matchCase: true, fileType: FileType.Image).Count);
+        Assert.Equal(2, e.Search("holiday", SearchMode.Exact).Count);
         Assert.Contains("E", e.ScannedVolumes);
+    }
+
+    [Fact]
+    public async Task RescanReplacesOnlyThatDrivesRecords()
+    {
+        var e = Engine();
+        await e.ScanVolumeAsync("c", null, CancellationToken.None); // nothing found under C:\ here
+        Assert.Equal(2, e.TotalFiles);
+        Assert.All(e.GetAllFilesSnapshot(), f => Assert.Equal("D", f.Volume));
+        Assert.Single(e.Search("notes"));
     }
 
     [Fact]
