@@ -68,19 +68,4 @@ public class BatchSearchTests : IDisposable
         Assert.Empty(vm.Results);
         Assert.Equal(Strings.Get("Batch.NoKeywords"), vm.StatusText);
     }
-
-    [Fact]
-    public void QueryOperatorsReachTheMatcher()
-    {
-        var engine = new SimpleSearchEngine();
-        engine.AddFiles(new[] { F("C:/a/report.pdf", 2024), F("C:/a/temp report.txt", 2024), F("D:/b/plan.dwg", 2024) });
-        engine.MarkBuilt();
-        string Find(string q) => string.Join("|", engine.Search(q).Select(f => f.Name).Order());
-
-        Assert.Equal("report.pdf", Find("report pdf"));
-        Assert.Equal("plan.dwg|report.pdf|temp report.txt", Find("report|plan"));
-        Assert.Equal("plan.dwg|report.pdf", Find("!temp"));
-        Assert.Equal("plan.dwg", Find("*.dwg"));
-        Assert.Equal("report.pdf", Find("ext:pdf"));
-    }
 }

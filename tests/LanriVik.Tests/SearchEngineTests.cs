@@ -33,6 +33,7 @@ public class SearchEngineTests
     [InlineData("report 2024", "report 2024.pdf")]
     [InlineData("holiday|notes", "holiday.jpg|notes.txt")]
     [InlineData("report !draft", "report 2024.pdf")]
+    [InlineData("!report", "archive.zip|docs|holiday.jpg|notes.txt")]
     [InlineData("\"notes.txt\"", "notes.txt")]
     [InlineData("regex:^h.*y\\.jpg$", "holiday.jpg")]
     [InlineData("*.zip", "archive.zip")]
