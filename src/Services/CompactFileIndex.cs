@@ -250,17 +250,17 @@ public partial class CompactFileIndex
     }
 
     /// <summary>
-    /// Adds the items as records. A non-empty volume first drops that drive's records, so a
+    /// Adds the items as records. A non-empty replacedVolume first drops that drive's records, so a
     /// rescan replaces them. Runs under the cache lock and then drops the search caches, so the
     /// next search builds them from the new records.
     /// </summary>
-    public void ReplaceVolume(string volume, IEnumerable<FileItem> items)
+    public void AddFiles(IEnumerable<FileItem> items, string replacedVolume = "")
     {
         lock (_cacheLock)
         {
-            if (!string.IsNullOrEmpty(volume))
+            if (!string.IsNullOrEmpty(replacedVolume))
             {
-                var key = volume.Substring(0, 1).ToUpperInvariant();
+                var key = replacedVolume.Substring(0, 1).ToUpperInvariant();
                 int kept = 0;
                 for (int i = 0; i < _recordCount; i++)
                 {

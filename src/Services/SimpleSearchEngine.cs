@@ -23,7 +23,7 @@ public partial class SimpleSearchEngine : ISearchEngine
     /// </summary>
     public void AddFiles(IEnumerable<FileItem> files, string volume = "")
     {
-        CompactIndex.ReplaceVolume("", files);
+        CompactIndex.AddFiles(files);
         if (!string.IsNullOrEmpty(volume))
             ScannedVolumes.Add(volume.Substring(0, 1).ToUpperInvariant());
     }
@@ -72,7 +72,7 @@ public partial class SimpleSearchEngine : ISearchEngine
             var usedMft = items != null;
             items ??= WalkVolume(volume + ":\\", progress, ct);
             ct.ThrowIfCancellationRequested();
-            CompactIndex.ReplaceVolume(volume, items);
+            CompactIndex.AddFiles(items, replacedVolume: volume);
             ScannedVolumes.Add(volume);
             SettingsService.Instance.Settings.VolumeLastScan[volume] = DateTime.Now;
             SettingsService.Instance.Save();
