@@ -4,6 +4,9 @@ using Xunit;
 
 namespace LanriVik.Tests;
 
+// Switches the process-wide culture, so no other test may run beside it.
+[CollectionDefinition(nameof(StringsTests), DisableParallelization = true)]
+[Collection(nameof(StringsTests))]
 public class StringsTests
 {
     [Fact]
