@@ -640,8 +640,9 @@ namespace LanriVik
         }
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Captured up front so that file shortcuts below skip the search box, where Ctrl+C,
-            // Delete and Enter keep their text-box meaning.
+            // The file shortcuts below act only while the results list holds the keyboard focus;
+            // elsewhere (the search box, the history popup, the other tabs' text boxes) Ctrl+C,
+            // Delete and Enter keep their own meaning.
             bool inSearch = SearchInput.IsFocused;
             try { System.IO.File.AppendAllText("debug_keys.log",
                 $"[{DateTime.Now:HH:mm:ss}] Key={e.Key} Mod={Keyboard.Modifiers} InSearch={inSearch} SelFile={_vm.SelectedFile?.Name ?? "null"}\n"); } catch {}
@@ -663,7 +664,7 @@ namespace LanriVik
                 if (e.Key == Key.D2) { Tab_Click(TabBatch, null!); e.Handled = true; return; }
                 if (e.Key == Key.D3) { Tab_Click(TabRename, null!); e.Handled = true; return; }
             }
-            if (!inSearch)
+            if (ResultsListBox.IsKeyboardFocusWithin)
             {
                 var sel = _vm.SelectedFile;
 

@@ -362,12 +362,14 @@ public partial class CompactFileIndex
 
         // 有高级语法时走高级搜索路径
         // AND (several terms), OR groups and ! negation go there too, in the default fuzzy mode.
-        if (sq.Terms.Any(t => t.Functions.Count > 0 || !string.IsNullOrEmpty(t.Volume) || !string.IsNullOrEmpty(t.PathContains) || t.IsWildcard || t.IsRegex || t.IsExact || t.MatchPath)
-            || (mode == SearchMode.Fuzzy && (sq.OrGroups.Count > 0 || sq.Terms.Count > 1 || sq.Terms.Any(t => t.Negated))))
+        // In Regex mode the text is one regular expression and never takes this route.
+        if (mode != SearchMode.Regex && (sq.Terms.Any(t => t.Functions.Count > 0 || !string.IsNullOrEmpty(t.Volume) || !string.IsNullOrEmpty(t.PathContains) || t.IsWildcard || t.IsRegex || t.IsExact || t.MatchPath)
+            || (mode == SearchMode.Fuzzy && (sq.OrGroups.Count > 0 || sq.Terms.Count > 1 || sq.Terms.Any(t => t.Negated)))))
             return SearchAdvanced(sq, fileType, maxResults);
 
-        // With matchCase set, the query keeps its original case despite the variable name.
-        var lowerQuery = matchCase ? query : query.ToLowerInvariant();
+        // With matchCase set, or in Regex mode (the pattern as typed, matched ignoring case unless
+        // matchCase), the query keeps its original case despite the variable name.
+        var lowerQuery = matchCase || mode == SearchMode.Regex ? query : query.ToLowerInvariant();
         var matches = new List<int>(Math.Min(maxResults, 1024));
 
         // 快速路径：二字节索引加速 2+ 字符子串搜索（Contains 模式，不区分大小写）

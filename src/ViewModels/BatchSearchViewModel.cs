@@ -82,7 +82,8 @@ public partial class BatchSearchViewModel : ObservableObject
 
     private List<BatchResultItem> Collect(List<BatchKeywordRow> rows)
     {
-        var hits = _engine.BatchSearch(rows.Select(r => r.Keyword));
+        var hits = _engine.BatchSearch(rows.Select(r => r.Keyword),
+            maxPerKeyword: SettingsService.Instance.Settings.MaxSearchResults);
         var list = new List<BatchResultItem>();
         foreach (var row in rows)
         {

@@ -368,6 +368,7 @@ public partial class MainWindowViewModel : ObservableObject
             {
                 IndexInfo = Strings.Format("Status.IndexedFiles", _engine.TotalFiles);
                 StatusText = Strings.Format("Status.IndexedFiles", _engine.TotalFiles);
+                Search();
             });
             var done = Strings.Format("Status.ScanComplete", _engine.TotalFiles);
             if (anyBfsFallback) done += "（部分盘用后台扫描）";

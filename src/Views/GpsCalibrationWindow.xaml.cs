@@ -705,6 +705,8 @@ public partial class GpsCalibrationWindow : Window
 
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
+        // Keys typed into a text box (a line's text) stay there and are no tool shortcuts.
+        if (e.OriginalSource is TextBox) return;
         if (e.Key == Key.V) ToolSelect.IsChecked = true;
         else if (e.Key == Key.I) ToolEyedropper.IsChecked = true;
         else if (e.Key == Key.Z) ToolZoom.IsChecked = true;

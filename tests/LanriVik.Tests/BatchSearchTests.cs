@@ -16,11 +16,11 @@ public class BatchSearchTests : IDisposable
     private static FileItem F(string path, int year) =>
         new() { Path = path, Size = 100, ModifiedTime = new DateTime(year, 1, 1), FileType = SimpleSearchEngine.GetFileType(path) };
 
-    private BatchSearchViewModel Load(string csv, out int rows)
+    private BatchSearchViewModel Load(string csv, out int rows, IEnumerable<FileItem>? files = null)
     {
         var engine = new SimpleSearchEngine();
         // Forward slashes keep file names apart from folders on Linux as well.
-        engine.AddFiles(new[]
+        engine.AddFiles(files ?? new[]
         {
             F("C:/docs/Report_2023.docx", 2023), F("D:/work/Report_final.pdf", 2022),
             F("C:/law/Contract_a.pdf", 2020), F("C:/law/Contract_b.pdf", 2021),
@@ -53,6 +53,18 @@ public class BatchSearchTests : IDisposable
         Assert.Equal("Contract_b.pdf|Contract_c.docx", Names("Contract"));
         Assert.Equal("Invoice_march_2024.pdf", Names("Invoice"));
         Assert.All(vm.Results, r => Assert.EndsWith(r.Name, r.Path));
+    }
+
+    [Fact]
+    public async Task RowDiskIsAppliedToEveryHitOfTheKeyword()
+    {
+        // 1,200 hits on C: come first in the index; the row keeps D: alone.
+        var files = Enumerable.Range(0, 1200).Select(i => F($"C:/many/Report_{i}.txt", 2024)).Append(F("D:/one/Report_d.txt", 2024));
+        var vm = Load("Keyword,Disk,Dedup,Description\r\nReport,D,No dedup,\r\n", out _, files);
+
+        await vm.SearchAsync();
+
+        Assert.Equal("Report_d.txt", Assert.Single(vm.Results).Name);
     }
 
     [Theory]

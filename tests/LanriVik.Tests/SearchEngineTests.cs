@@ -48,6 +48,23 @@ public class SearchEngineTests
     public void QuerySyntax(string query, string expected) =>
         Assert.Equal(expected.Split('|').OrderBy(n => n), Names(Engine(), query));
 
+    [Theory]
+    [InlineData(@"^site.*B\.dwg$", false, "site_plan_B.dwg")]
+    [InlineData(@"\.dwg$", false, "Roof.dwg|site_plan_A.dwg|site_plan_B.dwg")]
+    [InlineData("photo|roof", false, "photo.jpg|Roof.dwg")]
+    [InlineData(@"^\D+\.jpg$", false, "photo.jpg")]
+    [InlineData("^Roof", true, "Roof.dwg")]
+    [InlineData("^roof", true, "")]
+    public void RegexModeMatchesThePatternAsTyped(string pattern, bool matchCase, string expected)
+    {
+        var e = new SimpleSearchEngine();
+        e.AddFiles(new[] { "site_plan_A.dwg", "site_plan_B.dwg", "Roof.dwg", "photo.jpg", "123.jpg" }
+            .Select(n => F("C:/p/" + n, SimpleSearchEngine.GetFileType(n))));
+        e.MarkBuilt();
+        var names = e.Search(pattern, SearchMode.Regex, matchCase: matchCase).Select(f => f.Name).Order();
+        Assert.Equal(expected.Split('|', StringSplitOptions.RemoveEmptyEntries).Order(), names);
+    }
+
     [Fact]
     public void FileTypeFilterKeepsEveryType()
     {
