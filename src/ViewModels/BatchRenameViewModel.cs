@@ -125,12 +125,12 @@ public partial class BatchRenameViewModel : ObservableObject
         var num = SeqStart;
         foreach (var row in Rows)
         {
-            var orig = Path.GetFileNameWithoutExtension(row.OriginalName);
-            var ext = Path.GetExtension(row.OriginalName);
+            // Find/replace acts on the whole name, extension included (".dwg" -> ".pdf"); prefix,
+            // numbering and suffix then go around the stem, before the extension.
+            var replaced = string.IsNullOrEmpty(FindText) ? row.OriginalName : row.OriginalName.Replace(FindText, ReplaceText ?? "");
+            var orig = Path.GetFileNameWithoutExtension(replaced);
+            var ext = Path.GetExtension(replaced);
             var n = orig;
-            // Find/replace and numbering act on the stem only; the original extension is appended
-            // back unchanged, so a FindText that matches only the extension has no effect.
-            if (!string.IsNullOrEmpty(FindText)) n = n.Replace(FindText, ReplaceText ?? "");
             // PadLeft never truncates: SeqStart 1 with padding 3 gives "001", and 1234 with
             // padding 3 stays "1234". With Prefix "A_" and stem "plan", row one becomes
             // "A_001plan.dwg".

@@ -1,3 +1,4 @@
+using LanriVik.Resources;
 using LanriVik.ViewModels;
 using Xunit;
 
@@ -52,7 +53,21 @@ public sealed class BatchRenameViewModelTests : IDisposable
 
         vm.FindText = "dwg";
         vm.ReplaceText = "pdf";
-        Assert.Equal("A_002pdf.dwg", vm.Rows[1].NewName);
+        Assert.Equal("A_002pdf.pdf", vm.Rows[1].NewName);
+    }
+
+    [Theory]
+    [InlineData("Rename.Preset.DwgToPdf", "plan.pdf|SITE.DWG|Scan.PDF|notes.txt")]
+    [InlineData("Rename.Preset.LowerExt", "plan.dwg|SITE.dwg|Scan.PDF|notes.txt")]
+    [InlineData("Rename.Preset.LowerExt2", "plan.dwg|SITE.DWG|Scan.pdf|notes.txt")]
+    public void ExtensionPresets_ChangeOnlyTheMatchingExtensions(string preset, string expected)
+    {
+        var vm = new BatchRenameViewModel();
+        vm.ImportFromBatchSearch(new[] { Touch("plan.dwg"), Touch("SITE.DWG"), Touch("Scan.PDF"), Touch("notes.txt") });
+
+        vm.ApplyPreset(Strings.Get(preset));
+
+        Assert.Equal(expected.Split('|'), vm.Rows.Select(r => r.NewName));
     }
 
     [Fact]
