@@ -246,8 +246,9 @@ public class KmlViewModel
                     ? row.GetValueOrDefault(nameCol, "")
                     : $"点{placemarks.Count + 1}";
 
-                double? alt = altCol != null
-                    ? ParseCoordinate(row.GetValueOrDefault(altCol, "")) : null;
+                // Altitude is a plain number in metres, not a coordinate, so 1520 stays 1520.
+                double? alt = altCol != null && double.TryParse(row.GetValueOrDefault(altCol, "").Trim(),
+                    NumberStyles.Float, CultureInfo.InvariantCulture, out double altValue) ? altValue : null;
                 string photoUrl = photoCol != null
                     ? row.GetValueOrDefault(photoCol, "") : "";
                 string time = timeCol != null

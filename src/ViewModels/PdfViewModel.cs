@@ -89,9 +89,9 @@ public class PdfViewModel
                     var h = bitmap.Height;
                     Log($"页面 {i + 1}: {w}x{h}");
 
-                    // The explicit .jpg extension is kept on the path that is written and then
-                    // deleted.
-                    var tempFile = Path.GetTempFileName() + ".jpg";
+                    // A fresh .jpg name in the temp folder; nothing is created until it is written,
+                    // and it is deleted below.
+                    var tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".jpg");
                     try
                     {
                         var jpegQuality = quality switch
@@ -108,15 +108,15 @@ public class PdfViewModel
                         var tempFileInfo = new FileInfo(tempFile);
                         Log($"JPEG 文件大小: {tempFileInfo.Length / 1024}KB");
 
-                        // Page size is taken from the bitmap's pixel size, so the image drawn at
-                        // (0,0,w,h) fills the page exactly.
+                        // The page keeps the source page's size in points (pixels * 72 / DPI),
+                        // and the image is drawn over the whole page.
                         var page = outputDoc.AddPage();
-                        page.Width = w;
-                        page.Height = h;
+                        page.Width = XUnit.FromPoint(w * 72.0 / targetDpi);
+                        page.Height = XUnit.FromPoint(h * 72.0 / targetDpi);
 
                         using var xImage = PdfSharp.Drawing.XImage.FromFile(tempFile);
                         using var gfx = XGraphics.FromPdfPage(page);
-                        gfx.DrawImage(xImage, 0, 0, w, h);
+                        gfx.DrawImage(xImage, 0, 0, page.Width.Point, page.Height.Point);
                     }
                     finally
                     {

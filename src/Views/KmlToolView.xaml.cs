@@ -54,7 +54,11 @@ public partial class KmlToolView : UserControl
                 _mapReadyTcs.TrySetResult(true);
                 await LoadIconData();
             };
-            MapWebView.CoreWebView2.Navigate(new Uri(htmlPath).AbsoluteUri);
+            // The map folder is served under an invented https host name, not as a file:// page,
+            // so the tile requests carry a Referer (OSM refuses tiles without one).
+            MapWebView.CoreWebView2.SetVirtualHostNameToFolderMapping("lanrivik-map.example",
+                Path.GetDirectoryName(htmlPath)!, CoreWebView2HostResourceAccessKind.Allow);
+            MapWebView.CoreWebView2.Navigate("https://lanrivik-map.example/leaflet_map.html");
         }
         catch (Exception ex) { Log($"地图初始化失败: {ex.Message}"); }
     }

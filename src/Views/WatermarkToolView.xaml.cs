@@ -870,9 +870,16 @@ namespace LanriVik.Views
         private void Clear_Click(object sender, RoutedEventArgs e)
         {
             // A new view model drops the folder, template, stations, flat photos and output path.
-            // The styling controls keep their values, and UpdateStyle copies the ones it reads
-            // back in before the next render or run.
+            // The styling controls keep their values: UpdateStyle copies the ones it reads back in
+            // before the next render or run, and the mode, colour, opacity, start date and days
+            // per station that the controls show are handed over here.
             _vm = new WatermarkViewModel();
+            Mode_Changed(sender, e);
+            if (ColorPreview.Background is SolidColorBrush colorBrush)
+                _vm.Style.TextColor = System.Drawing.Color.FromArgb(colorBrush.Color.R, colorBrush.Color.G, colorBrush.Color.B);
+            _vm.Style.Opacity = (float)SliderOpacity.Value;
+            if (DpStartDate.SelectedDate.HasValue) _vm.StartDate = DpStartDate.SelectedDate.Value;
+            if (int.TryParse(TxtDaysPerStation.Text, out int days) && days > 0) _vm.DaysPerStation = days;
             _flatPreviewIndex = 0;
             TxtFlatFolder.Text = "";
             TxtFlatTemplateInfo.Text = "";

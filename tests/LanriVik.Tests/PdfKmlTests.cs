@@ -65,6 +65,22 @@ public class PdfKmlTests : IDisposable
     }
 
     [Fact]
+    public async Task CompressPdf_KeepsPageSizeAndLeavesNoTempFile()
+    {
+        var input = MakePdf("a4.pdf", 595); // A4: 595 x 842 pt
+        var output = Path.Combine(_dir, "small.pdf");
+        string[] TempFiles() => Directory.GetFiles(Path.GetTempPath(), "*.tmp").Concat(Directory.GetFiles(Path.GetTempPath(), "*.jpg")).ToArray();
+        var before = TempFiles();
+
+        var result = await new PdfViewModel().CompressPdf(input, output, CompressQuality.Medium);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        using (var doc = PdfReader.Open(output, PdfDocumentOpenMode.Import))
+            Assert.Equal((595, 842), ((int)Math.Round(doc.Pages[0].Width.Point), (int)Math.Round(doc.Pages[0].Height.Point)));
+        Assert.Empty(TempFiles().Except(before));
+    }
+
+    [Fact]
     public async Task ExtractPages_RangeOutsideDocument_IsRefused()
     {
         var input = MakePdf("in.pdf", 100, 110);
@@ -117,6 +133,18 @@ public class PdfKmlTests : IDisposable
         Assert.Contains("<coordinates>111.71995,29.01645,0</coordinates>", kml);
         Assert.Contains("<name>C</name>", kml);
         Assert.DoesNotContain("<name>B</name>", kml);
+    }
+
+    [Fact]
+    public void GenerateKml_WritesAltitudeAsPlainNumber()
+    {
+        var row = Row("A", "111.71995", "29.01645");
+        row["海拔"] = "1520";
+        var options = new KmlGenerateOptions { LayerName = "alt", OutputDir = _dir, IconName = "shape_marker" };
+
+        var result = new KmlViewModel().GenerateKml(new() { row }, options);
+
+        Assert.Contains("<coordinates>111.71995,29.01645,1520</coordinates>", File.ReadAllText(result.OutputPath!));
     }
 
     [Theory]
