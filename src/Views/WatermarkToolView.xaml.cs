@@ -878,8 +878,10 @@ namespace LanriVik.Views
             if (ColorPreview.Background is SolidColorBrush colorBrush)
                 _vm.Style.TextColor = System.Drawing.Color.FromArgb(colorBrush.Color.R, colorBrush.Color.G, colorBrush.Color.B);
             _vm.Style.Opacity = (float)SliderOpacity.Value;
-            if (DpStartDate.SelectedDate.HasValue) _vm.StartDate = DpStartDate.SelectedDate.Value;
-            if (int.TryParse(TxtDaysPerStation.Text, out int days) && days > 0) _vm.DaysPerStation = days;
+            // These handlers read their controls, not their event args; with no folder, their
+            // rescan finds no stations.
+            StartDate_Changed(sender, null!);
+            DaysPerStation_Changed(sender, null!);
             _flatPreviewIndex = 0;
             TxtFlatFolder.Text = "";
             TxtFlatTemplateInfo.Text = "";
