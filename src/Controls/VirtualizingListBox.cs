@@ -418,7 +418,7 @@ namespace LanriVik.Controls
         private int HitTestHeaderColumn(Point pt)
         {
             if (!ShowHeader || Columns == null || pt.Y > HeaderHeight) return -1;
-            double cx = 0;
+            double cx = -_horizontalOffset;
             var colWidths = CalculateColumnWidths(ActualWidth, Columns);
             for (int i = 0; i < Columns.Count; i++)
             {
@@ -435,7 +435,7 @@ namespace LanriVik.Controls
         private int HitTestColumnBorder(Point pt)
         {
             if (!ShowHeader || Columns == null || pt.Y > HeaderHeight || pt.Y < 0) return -1;
-            double cx = 0;
+            double cx = -_horizontalOffset;
             var colWidths = CalculateColumnWidths(ActualWidth, Columns);
             for (int i = 0; i < Columns.Count - 1; i++)
             {
@@ -500,7 +500,8 @@ namespace LanriVik.Controls
                 if (bgBrush != null)
                     dc.DrawRectangle(bgBrush, null, new Rect(0, rowY, w, rowH));
 
-                var x = 0.0;
+                // Columns start left of the control by the horizontal offset.
+                var x = -_horizontalOffset;
                 for (int col = 0; col < cols.Count; col++)
                 {
                     var isSelectedRow = i == selIdx;
@@ -519,7 +520,7 @@ namespace LanriVik.Controls
             dc.DrawRectangle(HeaderBackground, null, new Rect(0, 0, totalWidth, headerH));
             dc.DrawRectangle(GridLineBrush, null, new Rect(0, headerH - 1, totalWidth, 1));
 
-            double x = 0;
+            double x = -_horizontalOffset;
             var pad = CellPadding;
             for (int i = 0; i < cols.Count; i++)
             {
@@ -730,13 +731,15 @@ namespace LanriVik.Controls
         private static void OnSelectedIndexChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var ctl = (VirtualizingListBox)d;
-            // An out-of-range index gives a null item here, which clears SelectedItem.
+            // An out-of-range index gives a null item here, which clears SelectedItem. The index is
+            // in ItemsSource order, as OnSelectedItemChanged sets it, whatever the sort.
             if (ctl._updatingSelection) return;
             ctl._updatingSelection = true;
             try
             {
                 var idx = (int)e.NewValue;
-                var item = ctl.GetItem(idx);
+                var src = ctl.ItemsSource;
+                var item = src != null && idx >= 0 && idx < src.Count ? src[idx] as FileItem : null;
                 if (ctl.SelectedItem != item)
                     ctl.SetCurrentValue(SelectedItemProperty, item);
             }
@@ -852,9 +855,10 @@ namespace LanriVik.Controls
             _viewport = newViewport;
 
             var maxVOffset = Math.Max(0, _extent.Height - _viewport.Height);
-            // When the list shrinks, the offset is pulled back so the view does not sit past the
-            // end.
+            // When the list shrinks or the columns come to fit, the offsets are pulled back so the
+            // view does not sit past the end.
             if (_verticalOffset > maxVOffset) _verticalOffset = maxVOffset;
+            _horizontalOffset = Math.Min(_horizontalOffset, _extent.Width - _viewport.Width);
 
             if (changed) _owner?.InvalidateScrollInfo();
         }
@@ -1118,7 +1122,8 @@ namespace LanriVik.Controls
         {
             var headerH = ShowHeader ? HeaderHeight : 0;
             var adjusted = pt.Y - headerH + _verticalOffset;
-            if (adjusted < 0) return -1;
+            // Points in the header are no row, however far the list is scrolled.
+            if (pt.Y < headerH || adjusted < 0) return -1;
             // Example: Y 100, header 30, offset 56, row height 28 gives (100 - 30 + 56) / 28 =
             // 4.5, so row 4.
             var idx = (int)(adjusted / RowHeight);
