@@ -36,12 +36,12 @@ public partial class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reads the live token without creating a source. Until some scan has called
-    /// CreateNewScanToken, this is CancellationToken.None.
+    /// Reads the live token without cancelling it. Until some scan has called CreateNewScanToken,
+    /// this creates the source, so the next scan or CancelScan can still stop the caller.
     /// </summary>
     private CancellationToken CurrentScanToken
     {
-        get { lock (_scanLock) { return _scanCts?.Token ?? CancellationToken.None; } }
+        get { lock (_scanLock) { return (_scanCts ??= new CancellationTokenSource()).Token; } }
     }
     private System.Windows.Threading.Dispatcher Dispatcher =>
         _dispatcher ??= System.Windows.Application.Current.Dispatcher;
@@ -112,6 +112,10 @@ public partial class MainWindowViewModel : ObservableObject
     private FileItem? _selectedFile;
 
     private readonly DispatcherTimer _debounceTimer;
+    /// <summary>
+    /// Counts searches, on the UI thread. A search shows its results only while it is the latest.
+    /// </summary>
+    private int _searchVersion;
 
     [ObservableProperty]
     private bool _isSearchTab = true;
@@ -451,6 +455,7 @@ public partial class MainWindowViewModel : ObservableObject
         // 空搜索词：显示全部文件
         if (string.IsNullOrWhiteSpace(SearchText))
         {
+            var version = ++_searchVersion;
             _ = Task.Run(() =>
             {
                 try
@@ -459,8 +464,9 @@ public partial class MainWindowViewModel : ObservableObject
                     var totalCount = _engine.TotalFiles;
                     SafeUpdateUI(() =>
                     {
+                        if (version != _searchVersion) return;
                         Results.Clear();
-                        foreach (var f in ApplyDedup(all))
+                        foreach (var f in ApplyDedup(all, DedupMode))
                             Results.Add(f);
                         StatusText = Strings.Format("Status.SearchSummary", totalCount, Results.Count);
                     });
@@ -480,7 +486,8 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>
     /// Copies every option into locals before going to the pool, so changes made during the search
     /// do not mix into it. The engine returns at most 50,000 hits, and de-duplication runs after
-    /// that cap. History is recorded only when the search completes.
+    /// that cap. History is recorded only when the search completes; a search that a newer one
+    /// has replaced by then shows and records nothing.
     /// </summary>
     private async Task SearchAsync()
     {
@@ -493,6 +500,7 @@ public partial class MainWindowViewModel : ObservableObject
             var mw = MatchWholeWord;
             var mp = MatchPath;
             var dd = DedupMode;
+            var version = ++_searchVersion;
 
             var results = await Task.Run(() =>
                 _engine.Search(query, mode, fType, 50000, mc, mw, mp));
@@ -502,6 +510,7 @@ public partial class MainWindowViewModel : ObservableObject
 
             SafeUpdateUI(() =>
             {
+                if (version != _searchVersion) return;
                 Results.Clear();
                 foreach (var f in deduped) Results.Add(f);
                 StatusText = Strings.Format("Status.FoundSingle", Results.Count);
