@@ -535,23 +535,26 @@ namespace LanriVik
 
         // ═══════ Clipboard File Copy ═══════
 
-        private static bool CopyFileToClipboard(string filePath)
+        private static bool CopyFileToClipboard(string filePath, bool cut = false)
         {
             // Returns false for an empty path or one that is neither a file nor a directory.
             // Otherwise the three methods below are tried in order, and the first that does not
-            // throw wins.
+            // throw wins. A cut takes only the second, the one that marks the data as a move.
             if (string.IsNullOrEmpty(filePath) || (!System.IO.File.Exists(filePath) && !System.IO.Directory.Exists(filePath)))
                 return false;
 
             // 方法1：WPF Clipboard.SetFileDropList
-            try
+            if (!cut)
             {
-                var paths = new StringCollection { filePath };
-                Clipboard.SetFileDropList(paths);
+                try
+                {
+                    var paths = new StringCollection { filePath };
+                    Clipboard.SetFileDropList(paths);
 
-                return true;
+                    return true;
+                }
+                catch (System.Exception) { }
             }
-            catch (System.Exception) { }
 
             // 方法2：DataObject 同时设置文件列表和文本
             try
@@ -559,6 +562,8 @@ namespace LanriVik
                 var dataObject = new DataObject();
                 dataObject.SetFileDropList(new StringCollection { filePath });
                 dataObject.SetText(filePath, TextDataFormat.UnicodeText);
+                // Explorer reads this as DROPEFFECT_MOVE, so a paste moves the file.
+                if (cut) dataObject.SetData("Preferred DropEffect", new System.IO.MemoryStream(BitConverter.GetBytes((int)DragDropEffects.Move)));
                 // The second argument keeps the data on the clipboard after this process exits.
                 Clipboard.SetDataObject(dataObject, true);
                 return true;
@@ -568,7 +573,7 @@ namespace LanriVik
             // 方法3：Win32 API 回退
             try
             {
-                return SetClipboardFileDropViaWin32(filePath);
+                return !cut && SetClipboardFileDropViaWin32(filePath);
             }
             catch (System.Exception)
             {
@@ -673,7 +678,7 @@ namespace LanriVik
                 {
                     try
                     {
-                        if (sel != null && System.IO.File.Exists(sel.Path))
+                        if (sel != null && (System.IO.File.Exists(sel.Path) || System.IO.Directory.Exists(sel.Path)))
                         {
                             bool copied = CopyFileToClipboard(sel.Path);
                             _vm.StatusText = copied
@@ -700,9 +705,9 @@ namespace LanriVik
                 {
                     try
                     {
-                        if (sel != null && System.IO.File.Exists(sel.Path))
+                        if (sel != null && (System.IO.File.Exists(sel.Path) || System.IO.Directory.Exists(sel.Path)))
                         {
-                            bool ok = CopyFileToClipboard(sel.Path);
+                            bool ok = CopyFileToClipboard(sel.Path, cut: true);
                             _vm.StatusText = ok
                                 ? Strings.Format("Status.Cut", sel.Name)
                                 : Strings.Get("Status.CutFailed");
