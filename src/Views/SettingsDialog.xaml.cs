@@ -31,12 +31,16 @@ public partial class SettingsDialog : Window
         // Owner can only be assigned after the constructor returns, so the disk list waits until
         // the window has loaded.
         Loaded += (_, _) => LoadDiskList();
+        // Closing by the window's close button leaves DialogResult unset; it undoes the language
+        // preview as Cancel does.
+        Closing += (_, _) => { if (DialogResult == null) Cancel_Click(this, new RoutedEventArgs()); };
     }
 
     private void LoadCurrentSettings()
     {
         var s = _settings.Settings;
-        // Kept so Cancel can restore the language that LangSelector_Changed previews.
+        // Kept so Cancel, or the close button, can restore the language that LangSelector_Changed
+        // previews.
         _originalLanguage = s.Language;
 
         // 语言选择
@@ -168,8 +172,8 @@ public partial class SettingsDialog : Window
 
         // 立即切换语言
         LanriVik.Resources.Strings.CurrentCulture = new CultureInfo(lang);
-        // The culture switch above previews at once. Nothing is saved until OK_Click, and Cancel
-        // puts both back.
+        // The culture switch above previews at once. Nothing is saved until OK_Click, and Cancel or
+        // the close button puts both back.
         _settings.Settings.Language = lang;
         SettingsChanged = true;
         LanguageChanged = true;
