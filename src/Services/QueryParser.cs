@@ -209,7 +209,8 @@ public static class QueryParser
         }
 
         // ---- 功能过滤器: functionname:value ----
-        var funcMatch = Regex.Match(text, @"^([a-zA-Z]+):\s*(.+)$");
+        // A drive root such as "D:\" is left to the volume filter below.
+        var funcMatch = Regex.Match(text, @"^(?![a-zA-Z]:\\$)([a-zA-Z]+):\s*(.+)$");
         if (funcMatch.Success)
         {
             string funcName = funcMatch.Groups[1].Value.ToLowerInvariant();

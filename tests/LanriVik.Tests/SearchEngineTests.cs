@@ -45,6 +45,7 @@ public class SearchEngineTests
     [InlineData("path:backup", "archive.zip|notes.txt")]
     [InlineData("D:", "archive.zip|notes.txt")]
     [InlineData("t d:", "notes.txt")]
+    [InlineData("t d:\\", "notes.txt")]
     public void QuerySyntax(string query, string expected) =>
         Assert.Equal(expected.Split('|').OrderBy(n => n), Names(Engine(), query));
 
