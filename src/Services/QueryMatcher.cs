@@ -205,8 +205,8 @@ public static class QueryMatcher
 
     /// <summary>
     /// dm, dc and da all compare ModifiedTime. A keyword such as "today" resolves to midnight, so
-    /// ":" tests that whole day. "&lt;=" includes that day and "&gt;" means after its end. Files
-    /// whose time is MinValue never match.
+    /// ":" tests that whole day. "&lt;=" includes that day and "&gt;" means after the value itself.
+    /// Files whose time is MinValue never match.
     /// </summary>
     private static bool MatchDate(FileItem file, string op, string value, string funcName)
     {
@@ -217,7 +217,7 @@ public static class QueryMatcher
         return op switch
         {
             ":" => fileDate >= target.Value && fileDate < target.Value.AddDays(1),
-            ">" => fileDate > target.Value.AddDays(1),
+            ">" => fileDate > target.Value,
             "<" => fileDate < target.Value,
             ">=" => fileDate >= target.Value,
             "<=" => fileDate < target.Value.AddDays(1),

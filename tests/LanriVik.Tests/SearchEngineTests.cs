@@ -46,6 +46,7 @@ public class SearchEngineTests
     [InlineData("D:", "archive.zip|notes.txt")]
     [InlineData("t d:", "notes.txt")]
     [InlineData("t d:\\", "notes.txt")]
+    [InlineData("dm:>2024-02-29", "archive.zip|docs|holiday.jpg|notes.txt|report 2024.pdf")]
     public void QuerySyntax(string query, string expected) =>
         Assert.Equal(expected.Split('|').OrderBy(n => n), Names(Engine(), query));
 
@@ -73,6 +74,14 @@ public class SearchEngineTests
         Assert.Equal(new[] { "archive.zip" }, Names(e, "a", FileType.Archive));
         Assert.Equal(new[] { "docs" }, Names(e, "o", FileType.Folder));
         Assert.Equal(new[] { "notes.txt", "report draft.docx" }, Names(e, "t", FileType.Document));
+    }
+
+    [Fact]
+    public void DateAfterRelativeValueKeepsTheDayAfterIt()
+    {
+        var e = Engine();
+        e.AddFiles(new[] { new FileItem { Path = "E:/new/recent.txt", FileType = FileType.Document, ModifiedTime = DateTime.Now.AddDays(-2) } });
+        Assert.Equal(new[] { "recent.txt" }, Names(e, "dm:>3daysago"));
     }
 
     [Fact]
