@@ -684,9 +684,10 @@ public class UltraCompactStringPool : StringPool {
         }
         var newId = _entryCount++;
         // The count is already incremented here, so this check makes room for the new id's triple
-        // at newId * 3. Capacity starts at 3072 ints, which is 1024 entries.
+        // at newId * 3. Capacity starts at 3072 ints, which is 1024 entries, and TrimExcess may
+        // have cut it to zero.
         if (_entryCount * 3 > _entries.Length) {
-            var newEntries = new int[_entries.Length * 2];
+            var newEntries = new int[Math.Max(_entries.Length * 2, 3072)];
             Array.Copy(_entries, newEntries, _entries.Length);
             _entries = newEntries;
         }

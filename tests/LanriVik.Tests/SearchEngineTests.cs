@@ -85,6 +85,15 @@ public class SearchEngineTests
     }
 
     [Fact]
+    public void OptimizedEmptyIndexTakesNewFiles()
+    {
+        var index = new CompactFileIndex();
+        index.OptimizeMemory();
+        index.AddFile("C:/a/b.txt", 1, DateTime.UtcNow, false, FileType.Document);
+        Assert.Equal("b.txt", index.GetFileItem(0).Name);
+    }
+
+    [Fact]
     public void SearchSeesFilesAddedLater()
     {
         var e = Engine();
