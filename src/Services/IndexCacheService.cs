@@ -94,6 +94,8 @@ namespace LanriVik.Services
                 for (int i = 0; i < recordCount; i++)
                 {
                     byte[] recordBytes = reader.ReadBytes(recordSize);
+                    // A file cut short inside the record area is not a usable cache.
+                    if (recordBytes.Length < recordSize) return false;
                     var handle = GCHandle.Alloc(recordBytes, GCHandleType.Pinned);
                     try
                     {

@@ -298,18 +298,26 @@ public static class QueryMatcher
         if (numMatch.Success)
         {
             // Months and years are fixed at 30 and 365 days, and the current time of day is kept:
-            // "2 weeks ago" is exactly 14 × 24 hours before now.
-            int num = int.Parse(numMatch.Groups[1].Value);
-            var unit = numMatch.Groups[2].Value;
-            var diff = unit switch
+            // "2 weeks ago" is exactly 14 × 24 hours before now. A value reaching past the calendar
+            // returns null like any other unreadable value.
+            try
             {
-                "day" => TimeSpan.FromDays(num),
-                "week" => TimeSpan.FromDays(num * 7),
-                "month" => TimeSpan.FromDays(num * 30),
-                "year" => TimeSpan.FromDays(num * 365),
-                _ => TimeSpan.Zero
-            };
-            return now - diff;
+                int num = int.Parse(numMatch.Groups[1].Value);
+                var unit = numMatch.Groups[2].Value;
+                var diff = unit switch
+                {
+                    "day" => TimeSpan.FromDays(num),
+                    "week" => TimeSpan.FromDays(checked(num * 7)),
+                    "month" => TimeSpan.FromDays(checked(num * 30)),
+                    "year" => TimeSpan.FromDays(checked(num * 365)),
+                    _ => TimeSpan.Zero
+                };
+                return now - diff;
+            }
+            catch (Exception e) when (e is OverflowException or ArgumentOutOfRangeException)
+            {
+                return null;
+            }
         }
 
         // 日期字符串
