@@ -70,11 +70,13 @@ public partial class BatchCopyViewModel : ObservableObject
         var ct = _cts.Token;
 
         int success = 0, failed = 0;
+        // The worker walks a copy, so adding or clearing files during the run does not break it.
+        var files = SourceFiles.ToList();
         try
         {
             await Task.Run(() =>
             {
-                foreach (var file in SourceFiles)
+                foreach (var file in files)
                 {
                     // Cancellation is checked only between files, so a copy or move that has
                     // started still finishes.
