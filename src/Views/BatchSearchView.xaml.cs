@@ -33,7 +33,7 @@ public partial class BatchSearchView : System.Windows.Controls.UserControl
             // byte-order mark.
             sb.AppendLine("Keyword,Disk,Dedup,Description");
             sb.AppendLine("Report,,No dedup,Example: files containing 'Report'");
-            sb.AppendLine("Contract,C,D,Keep newest,Example: search C and D drives, keep newest per type");
+            sb.AppendLine("Contract,\"C,D\",Keep newest,\"Example: search C and D drives, keep newest per type\"");
             sb.AppendLine("Invoice,,Keep longest name,Example: keep file with longest name");
             File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
             MessageBox.Show($"{Strings.Get("Settings.Saved")}:\n{dlg.FileName}", Strings.Get("Dialog.OK"), MessageBoxButton.OK, MessageBoxImage.Information);

@@ -35,13 +35,15 @@ public class BatchSearchTests : IDisposable
         return vm;
     }
 
-    [Fact]
-    public async Task TemplateCsvSearchesEachKeywordWithItsDisksAndDedup()
+    // The rows BatchSearchView.DownloadTemplate_Click writes, and the same second row unquoted.
+    [Theory]
+    [InlineData("Contract,\"C,D\",Keep newest,\"Example: search C and D drives, keep newest per type\"")]
+    [InlineData("Contract,C,D,Keep newest,Example: search C and D drives, keep newest per type")]
+    public async Task TemplateCsvSearchesEachKeywordWithItsDisksAndDedup(string contractRow)
     {
-        // The rows BatchSearchView.DownloadTemplate_Click writes.
         var vm = Load("Keyword,Disk,Dedup,Description\r\n" +
             "Report,,No dedup,Example: files containing 'Report'\r\n" +
-            "Contract,C,D,Keep newest,Example: search C and D drives, keep newest per type\r\n" +
+            contractRow + "\r\n" +
             "Invoice,,Keep longest name,Example: keep file with longest name\r\n", out var rows);
         Assert.Equal(3, rows);
 
