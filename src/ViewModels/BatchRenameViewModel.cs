@@ -442,14 +442,14 @@ public partial class BatchRenameViewModel : ObservableObject
         try
         {
             // The first line is skipped as the header that ExportCsv writes; columns 1 and 2 are
-            // OriginalName and NewName.
+            // OriginalName and NewName, quoted, so a comma inside a name stays in its column.
             var lines = File.ReadAllLines(dlg.FileName, Encoding.UTF8).Skip(1);
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var line in lines)
             {
-                var parts = line.Split(',');
-                if (parts.Length >= 3 && !string.IsNullOrWhiteSpace(parts[1]) && !string.IsNullOrWhiteSpace(parts[2]))
-                    map[parts[1].Trim('"')] = parts[2].Trim('"');
+                var parts = BatchSearchViewModel.SplitCsvLine(line);
+                if (parts.Count >= 3 && !string.IsNullOrWhiteSpace(parts[1]) && !string.IsNullOrWhiteSpace(parts[2]))
+                    map[parts[1]] = parts[2];
             }
             int matched = 0;
             foreach (var row in Rows)

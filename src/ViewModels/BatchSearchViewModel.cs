@@ -133,7 +133,7 @@ public partial class BatchSearchViewModel : ObservableObject
     /// <summary>
     /// Splits one CSV line; a quoted field may hold commas, and "" inside quotes is one quote.
     /// </summary>
-    private static List<string> SplitCsvLine(string line)
+    internal static List<string> SplitCsvLine(string line)
     {
         var fields = new List<string>();
         var cur = new StringBuilder();
