@@ -69,7 +69,10 @@ public partial class BatchRenameViewModel : ObservableObject
             Directory.CreateDirectory(TemplateDir);
             foreach (var f in Directory.GetFiles(TemplateDir, "*.json"))
             {
-                var t = JsonSerializer.Deserialize<RenameTemplate>(File.ReadAllText(f, Encoding.UTF8));
+                // A malformed or unreadable template is skipped; the others still load.
+                RenameTemplate? t;
+                try { t = JsonSerializer.Deserialize<RenameTemplate>(File.ReadAllText(f, Encoding.UTF8)); }
+                catch { continue; }
                 // Built-in presets win over a user template with the same Name, and a template
                 // without a Name is ignored.
                 if (t?.Name != null && !_presets.ContainsKey(t.Name)) { _presets[t.Name] = t; PresetTemplates.Add(t.Name); }
