@@ -390,26 +390,28 @@ public partial class BatchRenameViewModel : ObservableObject
     {
         if (_undoStack.Count == 0) { StatusText = Strings.Get("Rename.NothingToUndo"); return; }
         var snapshot = _undoStack.Pop();
-        int restored = 0;
+        var restored = new List<RenameSnapshot>();
         foreach (var s in snapshot)
         {
             try
             {
                 // A file is moved back only if the renamed file is present and the original name
-                // is free, so an undo never overwrites a file that took the old name.
-                if (File.Exists(s.NewPath) && !File.Exists(s.OriginalPath))
+                // is free, so an undo never overwrites a file that took the old name. As in
+                // ExecuteRename, a case-only rename finds its own file under the old name.
+                if (File.Exists(s.NewPath) && (!File.Exists(s.OriginalPath) || string.Equals(s.NewPath, s.OriginalPath, StringComparison.OrdinalIgnoreCase)))
                 {
                     File.Move(s.NewPath, s.OriginalPath);
-                    restored++;
+                    restored.Add(s);
                 }
             }
             catch { }
         }
         foreach (var row in Rows)
         {
-            // Matching uses exact string equality, which holds because line 342 builds FullPath
-            // with the same Path.Combine as the snapshot's NewPath.
-            var snap = snapshot.FirstOrDefault(s => s.NewPath == row.FullPath);
+            // Only rows whose file was moved back are repointed. Matching uses exact string
+            // equality, which holds because ExecuteRename builds FullPath with the same
+            // Path.Combine as the snapshot's NewPath.
+            var snap = restored.FirstOrDefault(s => s.NewPath == row.FullPath);
             if (snap != null)
             {
                 row.FullPath = snap.OriginalPath;
@@ -418,7 +420,7 @@ public partial class BatchRenameViewModel : ObservableObject
                 row.Status = "Undone";
             }
         }
-        StatusText = Strings.Format("Rename.Undone", restored);
+        StatusText = Strings.Format("Rename.Undone", restored.Count);
     }
 
     [RelayCommand]
