@@ -69,7 +69,10 @@ public partial class BatchRenameViewModel : ObservableObject
             Directory.CreateDirectory(TemplateDir);
             foreach (var f in Directory.GetFiles(TemplateDir, "*.json"))
             {
-                var t = JsonSerializer.Deserialize<RenameTemplate>(File.ReadAllText(f, Encoding.UTF8));
+                // A malformed or unreadable template is skipped; the others still load.
+                RenameTemplate? t;
+                try { t = JsonSerializer.Deserialize<RenameTemplate>(File.ReadAllText(f, Encoding.UTF8)); }
+                catch { continue; }
                 // Built-in presets win over a user template with the same Name, and a template
                 // without a Name is ignored.
                 if (t?.Name != null && !_presets.ContainsKey(t.Name)) { _presets[t.Name] = t; PresetTemplates.Add(t.Name); }
@@ -387,26 +390,28 @@ public partial class BatchRenameViewModel : ObservableObject
     {
         if (_undoStack.Count == 0) { StatusText = Strings.Get("Rename.NothingToUndo"); return; }
         var snapshot = _undoStack.Pop();
-        int restored = 0;
+        var restored = new List<RenameSnapshot>();
         foreach (var s in snapshot)
         {
             try
             {
                 // A file is moved back only if the renamed file is present and the original name
-                // is free, so an undo never overwrites a file that took the old name.
-                if (File.Exists(s.NewPath) && !File.Exists(s.OriginalPath))
+                // is free, so an undo never overwrites a file that took the old name. As in
+                // ExecuteRename, a case-only rename finds its own file under the old name.
+                if (File.Exists(s.NewPath) && (!File.Exists(s.OriginalPath) || string.Equals(s.NewPath, s.OriginalPath, StringComparison.OrdinalIgnoreCase)))
                 {
                     File.Move(s.NewPath, s.OriginalPath);
-                    restored++;
+                    restored.Add(s);
                 }
             }
             catch { }
         }
         foreach (var row in Rows)
         {
-            // Matching uses exact string equality, which holds because line 342 builds FullPath
-            // with the same Path.Combine as the snapshot's NewPath.
-            var snap = snapshot.FirstOrDefault(s => s.NewPath == row.FullPath);
+            // Only rows whose file was moved back are repointed. Matching uses exact string
+            // equality, which holds because ExecuteRename builds FullPath with the same
+            // Path.Combine as the snapshot's NewPath.
+            var snap = restored.FirstOrDefault(s => s.NewPath == row.FullPath);
             if (snap != null)
             {
                 row.FullPath = snap.OriginalPath;
@@ -415,7 +420,7 @@ public partial class BatchRenameViewModel : ObservableObject
                 row.Status = "Undone";
             }
         }
-        StatusText = Strings.Format("Rename.Undone", restored);
+        StatusText = Strings.Format("Rename.Undone", restored.Count);
     }
 
     [RelayCommand]
@@ -442,14 +447,14 @@ public partial class BatchRenameViewModel : ObservableObject
         try
         {
             // The first line is skipped as the header that ExportCsv writes; columns 1 and 2 are
-            // OriginalName and NewName.
+            // OriginalName and NewName, quoted, so a comma inside a name stays in its column.
             var lines = File.ReadAllLines(dlg.FileName, Encoding.UTF8).Skip(1);
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var line in lines)
             {
-                var parts = line.Split(',');
-                if (parts.Length >= 3 && !string.IsNullOrWhiteSpace(parts[1]) && !string.IsNullOrWhiteSpace(parts[2]))
-                    map[parts[1].Trim('"')] = parts[2].Trim('"');
+                var parts = BatchSearchViewModel.SplitCsvLine(line);
+                if (parts.Count >= 3 && !string.IsNullOrWhiteSpace(parts[1]) && !string.IsNullOrWhiteSpace(parts[2]))
+                    map[parts[1]] = parts[2];
             }
             int matched = 0;
             foreach (var row in Rows)
