@@ -20,7 +20,8 @@ public partial class GpsCalibrationWindow : Window
 
     /// <summary>
     /// Pairs the side-panel input with its canvas element; Label picks the placeholder restored on
-    /// save.
+    /// save. Source is the template line a loaded line was shown from; it is saved as it was while
+    /// the shown text is unchanged.
     /// </summary>
     private class TextLineItem
     {
@@ -31,6 +32,7 @@ public partial class GpsCalibrationWindow : Window
         public Ellipse Resize;
         public Ellipse Rotate;
         public string Label = "";
+        public string? Source;
     }
     private readonly List<TextLineItem> _textLines = new();
     private TextLineItem? _activeLine;
@@ -76,10 +78,11 @@ public partial class GpsCalibrationWindow : Window
                 var pos = r.TextPositions != null && i < r.TextPositions.Count ? r.TextPositions[i] : new[] { 400, 300 + i * 60 };
                 var angle = r.TextAngles != null && i < r.TextAngles.Count ? r.TextAngles[i] : r.TextAngle;
                 var label = r.TextLabels != null && i < r.TextLabels.Count ? r.TextLabels[i] : "";
-                // Placeholders show sample values so the line has a realistic width;
-                // SampleToPlaceholder reverses this on save.
+                // Placeholders show sample values so the line has a realistic width; an unchanged
+                // line is saved from its Source, an edited one through SampleToPlaceholder.
                 var text = ReplacePlaceholders(r.TextLines[i]);
                 AddTextLine(text, pos[0], pos[1], angle, r, label);
+                _textLines[^1].Source = r.TextLines[i];
             }
         }
         else
@@ -274,12 +277,14 @@ public partial class GpsCalibrationWindow : Window
         .Replace("{name}", "测点001");
 
     /// <summary>
-    /// Only the four known labels get a placeholder back; empty or other labels, including the one
-    /// AddLine_Click uses, keep the text as typed. An exact sample match is tried on the text with
-    /// spaces and no-break spaces removed, and the result keeps no spaces at all.
+    /// The name sample becomes {name} again in any line. Beyond that only the four known labels get
+    /// a placeholder back; empty or other labels, including the one AddLine_Click uses, keep the
+    /// text as typed. An exact sample match, as a whole number, is tried on the text with spaces
+    /// and no-break spaces removed, and the result keeps no spaces at all.
     /// </summary>
     private static string SampleToPlaceholder(string text, string label)
     {
+        text = text.Replace("测点001", "{name}");
         var (ph, sample) = label switch
         {
             "纬度" => ("{lat}", "29.016449"),
@@ -290,9 +295,12 @@ public partial class GpsCalibrationWindow : Window
         };
         if (ph == "") return text;
 
+        // The sample counts only as a whole number, so a typed 16 or 1560 is not spliced into
+        // "1{err}" or "{alt}0" but taken by the digit run below.
         var noSpace = text.Replace(" ", "").Replace("\u00A0", "");
-        if (noSpace.Contains(sample))
-            return noSpace.Replace(sample, ph);
+        var exact = $@"(?<!\d\.?){System.Text.RegularExpressions.Regex.Escape(sample)}(?!\.?\d)";
+        if (System.Text.RegularExpressions.Regex.IsMatch(noSpace, exact))
+            return System.Text.RegularExpressions.Regex.Replace(noSpace, exact, ph);
 
         // Otherwise the first run of digits, with dot groups and spaces around dots allowed, is
         // replaced; e.g. "N 29. 5°" becomes "N {lat}°". Text with no digits is saved as typed.
@@ -636,7 +644,7 @@ public partial class GpsCalibrationWindow : Window
     {
         var r = _vm.Template?.TextRender;
         if (r == null) return;
-        r.TextLines = _textLines.Select(l => SampleToPlaceholder(l.Text.Text, l.Label)).ToList();
+        r.TextLines = _textLines.Select(l => l.Source != null && l.Text.Text == ReplacePlaceholders(l.Source) ? l.Source : SampleToPlaceholder(l.Text.Text, l.Label)).ToList();
         r.TextLabels = _textLines.Select(l => l.Label).ToList();
         r.TextPositions = _textLines.Select(l =>
         {
@@ -705,8 +713,9 @@ public partial class GpsCalibrationWindow : Window
 
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
-        // Keys typed into a text box (a line's text) stay there and are no tool shortcuts.
-        if (e.OriginalSource is TextBox) return;
+        // Keys typed into a text box (a line's text, size, colour, angle) or the font list, which
+        // jumps to a font by its letters, stay there and are no tool shortcuts.
+        if (e.OriginalSource is TextBox or ComboBox or ComboBoxItem) return;
         if (e.Key == Key.V) ToolSelect.IsChecked = true;
         else if (e.Key == Key.I) ToolEyedropper.IsChecked = true;
         else if (e.Key == Key.Z) ToolZoom.IsChecked = true;
