@@ -42,6 +42,10 @@ public class KmlViewModel
         if (double.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
             return Math.Abs(v) <= 180 ? v : null;
 
+        // A hemisphere letter before a degree-sign form moves behind it, so "N29°0.987'" is read by
+        // the degree patterns below as "29°0.987'N" rather than as 29 by the prefix pattern.
+        input = Regex.Replace(input, @"^([NSEW])\s*(\d+\s*°.*)$", "$2$1", RegexOptions.IgnoreCase);
+
         // N/S/E/W + 数值
         var m = Regex.Match(input, @"^([NSEW])\s*([0-9.]+)", RegexOptions.IgnoreCase);
         // The prefix pattern is anchored only at the start, so text after the number is ignored.
@@ -358,10 +362,10 @@ public class KmlViewModel
             kml.AppendLine("</Document>");
             kml.AppendLine("</kml>");
 
-            // The file name is the layer name with invalid characters replaced. An existing file
-            // of that name is overwritten.
+            // The file name is the one chosen in the save dialog, or else the layer name with
+            // invalid characters replaced. An existing file of that name is overwritten.
             string outputPath = Path.Combine(options.OutputDir,
-                SanitizeFileName(options.LayerName) + ".kml");
+                options.OutputFileName ?? SanitizeFileName(options.LayerName) + ".kml");
             File.WriteAllText(outputPath, kml.ToString(), Encoding.UTF8);
 
             Log($"KML 已生成: {outputPath} ({placemarks.Count} 个地标)");
@@ -834,7 +838,7 @@ public class KmlViewModel
 
         // 读表头
         var headers = new List<string>();
-        for (int c = 1; c <= used.ColumnCount(); c++)
+        for (int c = 1; c <= used.LastColumn().ColumnNumber(); c++)
         {
             // Headers always come from sheet row 1. Blank headers become "列{c}", so every column
             // gets a key.
@@ -844,7 +848,7 @@ public class KmlViewModel
 
         // 读数据行
         var rows = new List<Dictionary<string, string>>();
-        for (int r = 2; r <= used.RowCount(); r++)
+        for (int r = 2; r <= used.LastRow().RowNumber(); r++)
         {
             var row = new Dictionary<string, string>();
             for (int c = 0; c < headers.Count; c++)

@@ -26,6 +26,8 @@ public class KmlGenerateOptions
 {
     public string LayerName    { get; set; } = "图层";
     public string OutputDir    { get; set; } = "";
+    /// <summary>The file name chosen in the save dialog; null names the file after the layer.</summary>
+    public string? OutputFileName { get; set; }
     public string? GroupByColumn { get; set; }
     public bool   ShowPath     { get; set; } = false;
     public string IconName     { get; set; } = "red";

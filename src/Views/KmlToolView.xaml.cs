@@ -31,7 +31,8 @@ public partial class KmlToolView : UserControl
         // GenerateKml and FindNearest run on the thread pool, so log messages from the view model
         // are marshalled back to the UI thread.
         _vm.LogCallback = msg => Dispatcher.Invoke(() => Log(msg));
-        Loaded += (_, _) => InitMap();
+        // Loaded comes again each time the tab is shown; a map that is already up is kept.
+        Loaded += (_, _) => { if (!_mapReady) InitMap(); };
     }
 
     private async void InitMap()
@@ -277,6 +278,7 @@ public partial class KmlToolView : UserControl
         {
             LayerName = TxtLayerName.Text,
             OutputDir = Path.GetDirectoryName(dlg.FileName)!,
+            OutputFileName = Path.GetFileName(dlg.FileName),
             IconName = icon,
             GroupByColumn = string.IsNullOrEmpty(group) ? null : group,
             ShowPath = ChkShowPath.IsChecked == true,

@@ -147,6 +147,17 @@ public class PdfKmlTests : IDisposable
         Assert.Contains("<coordinates>111.71995,29.01645,1520</coordinates>", File.ReadAllText(result.OutputPath!));
     }
 
+    [Fact]
+    public void GenerateKml_WritesUnderTheChosenFileName()
+    {
+        var options = new KmlGenerateOptions { LayerName = "图层", OutputDir = _dir, OutputFileName = "站点.kml", IconName = "shape_marker" };
+
+        var result = new KmlViewModel().GenerateKml(new() { Row("A", "111.71995", "29.01645") }, options);
+
+        Assert.Equal(Path.Combine(_dir, "站点.kml"), result.OutputPath);
+        Assert.Contains("<name>图层</name>", File.ReadAllText(result.OutputPath!));
+    }
+
     [Theory]
     [InlineData(DistanceUnit.Kilometers, "1.11 km", "2.22 km", "3.34 km")]
     [InlineData(DistanceUnit.Meters, "1112 m", "2224 m", "3336 m")]
@@ -191,6 +202,9 @@ public class PdfKmlTests : IDisposable
     [InlineData("-112 30 0", -112.5)]
     [InlineData("29°0.987'N", 29.01645)]
     [InlineData("29°0.987'S", -29.01645)]
+    [InlineData("N29°0.987'", 29.01645)]
+    [InlineData("S 29°0.987'", -29.01645)]
+    [InlineData("W112°37'48.69\"", -112.630192)]
     public void ParseCoordinate_AcceptedNotations(string input, double expected)
     {
         var value = KmlViewModel.ParseCoordinate(input);
