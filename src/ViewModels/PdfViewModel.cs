@@ -235,9 +235,12 @@ public class PdfViewModel
                         outputDoc.AddPage(inputDoc.Pages[idx]);
                 }
 
+                // Skipped indices are not counted; the count is read before Save, which locks the
+                // document.
+                var written = outputDoc.PageCount;
                 outputDoc.Save(outputPath);
-                Log($"提取完成: {pageIndices.Count} 页");
-                return new PageManageResult { Success = true, ProcessedPages = pageIndices.Count };
+                Log($"提取完成: {written} 页");
+                return new PageManageResult { Success = true, ProcessedPages = written };
             }
             catch (OperationCanceledException)
             {
@@ -319,9 +322,12 @@ public class PdfViewModel
                         outputDoc.AddPage(inputDoc.Pages[idx]);
                 }
 
+                // Skipped indices are not counted; the count is read before Save, which locks the
+                // document.
+                var written = outputDoc.PageCount;
                 outputDoc.Save(outputPath);
-                Log($"重排完成: {newOrder.Count} 页");
-                return new PageManageResult { Success = true, ProcessedPages = newOrder.Count };
+                Log($"重排完成: {written} 页");
+                return new PageManageResult { Success = true, ProcessedPages = written };
             }
             catch (OperationCanceledException)
             {
@@ -386,9 +392,11 @@ public class PdfViewModel
             using var ms = new MemoryStream();
             bitmap.Encode(ms, SKEncodedImageFormat.Png, 100);
             // Rewind is needed because Encode leaves the position at the end, and Bitmap reads
-            // from the current position.
+            // from the current position. A Bitmap read from a stream needs that stream for its
+            // whole life, so a copy that owns its pixels is returned and the stream can close.
             ms.Position = 0;
-            return new Bitmap(ms);
+            using var decoded = new Bitmap(ms);
+            return new Bitmap(decoded);
         }
         catch
         {

@@ -331,6 +331,10 @@ namespace LanriVik.Views
 
         private async Task<MergeResult> MergeWithRemovedAsync(string outputPath, CancellationToken ct)
         {
+            // The merge works on copies, so files and deleted pages edited while it runs do not
+            // change the lists under it.
+            var mergeFiles = _mergeFiles.ToList();
+            var removedPages = _removedPages.ToDictionary(p => p.Key, p => p.Value.ToHashSet());
             return await Task.Run(() =>
             {
                 try
@@ -338,7 +342,7 @@ namespace LanriVik.Views
                     using var output = new PdfSharp.Pdf.PdfDocument();
                     int totalCopied = 0;
 
-                    foreach (var file in _mergeFiles)
+                    foreach (var file in mergeFiles)
                     {
                         // Cancellation is checked once per input file, not per page.
                         ct.ThrowIfCancellationRequested();
@@ -347,7 +351,7 @@ namespace LanriVik.Views
                         // PDFsharp requires Import mode for a source whose pages are added to
                         // another document.
                         using var input = PdfSharp.Pdf.IO.PdfReader.Open(file, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
-                        var removed = _removedPages.TryGetValue(file, out var r) ? r : new HashSet<int>();
+                        var removed = removedPages.TryGetValue(file, out var r) ? r : new HashSet<int>();
 
                         for (int i = 0; i < input.PageCount; i++)
                         {
