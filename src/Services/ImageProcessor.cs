@@ -54,7 +54,7 @@ namespace LanriVik.Services
                         .FirstOrDefault(e => e.FormatID == ImageFormat.Jpeg.Guid);
                     if (jpegCodec != null)
                     {
-                        var encoderParams = new EncoderParameters(1);
+                        using var encoderParams = new EncoderParameters(1);
                         encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
                         bmp.Save(path, jpegCodec, encoderParams);
                     }

@@ -845,12 +845,14 @@ namespace LanriVik.Views
                     errors.Add($"{photo.FileName}: {ex.Message}");
                     result.Failed++;
                 }
-
-                progress?.Report(new WatermarkProgress
+                finally
                 {
-                    Current = i + 1, Total = total,
-                    CurrentFile = photo.FileName, CurrentStation = ""
-                });
+                    progress?.Report(new WatermarkProgress
+                    {
+                        Current = i + 1, Total = total,
+                        CurrentFile = photo.FileName, CurrentStation = ""
+                    });
+                }
             }
 
             if (errors.Count > 0)
