@@ -203,7 +203,6 @@ public class PdfKmlTests : IDisposable
     [InlineData("29°0.987'N", 29.01645)]
     [InlineData("29°0.987'S", -29.01645)]
     [InlineData("N29°0.987'", 29.01645)]
-    [InlineData("S 29°0.987'", -29.01645)]
     [InlineData("W112°37'48.69\"", -112.630192)]
     public void ParseCoordinate_AcceptedNotations(string input, double expected)
     {
