@@ -354,13 +354,13 @@ namespace LanriVik
 
         private void Results_DoubleClick(object sender, RoutedEventArgs e)
         {
-            var item = ResultsListBox?.SelectedItem as FileItem;
+            var item = ResultsListBox?.SelectedItem;
             if (item != null) OpenFile(item);
         }
 
         private void Results_SelectionChanged(object sender, RoutedEventArgs e)
         {
-            var item = ResultsListBox?.SelectedItem as FileItem;
+            var item = ResultsListBox?.SelectedItem;
             if (item != null)
             {
                 _vm.SelectedFile = item;
