@@ -495,18 +495,18 @@ public partial class MainWindowViewModel : ObservableObject
         {
             var query = SearchText;
             var mode = SearchMode;
-            var fType = SelectedFileType;
-            var mc = MatchCase;
-            var mw = MatchWholeWord;
-            var mp = MatchPath;
-            var dd = DedupMode;
+            var fileType = SelectedFileType;
+            var matchCase = MatchCase;
+            var matchWholeWord = MatchWholeWord;
+            var matchPath = MatchPath;
+            var dedupMode = DedupMode;
             var version = ++_searchVersion;
 
             var results = await Task.Run(() =>
-                _engine.Search(query, mode, fType, 50000, mc, mw, mp));
+                _engine.Search(query, mode, fileType, 50000, matchCase, matchWholeWord, matchPath));
 
             var deduped = new System.Collections.Generic.List<FileItem>();
-            foreach (var f in ApplyDedup(results, dd)) deduped.Add(f);
+            foreach (var f in ApplyDedup(results, dedupMode)) deduped.Add(f);
 
             SafeUpdateUI(() =>
             {
