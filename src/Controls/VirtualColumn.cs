@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace LanriVik.Controls;
 
-/// <summary>虚拟列定义（绑定到 VirtualGridView 的列）</summary>
+/// <summary>虚拟列定义（绑定到 VirtualizingListBox 的列）</summary>
 public class VirtualColumn : DependencyObject
 {
     /// <summary>
