@@ -368,8 +368,8 @@ public partial class CompactFileIndex
             return SearchAdvanced(sq, fileType, maxResults);
 
         // With matchCase set, or in Regex mode (the pattern as typed, matched ignoring case unless
-        // matchCase), the query keeps its original case despite the variable name.
-        var lowerQuery = matchCase || mode == SearchMode.Regex ? query : query.ToLowerInvariant();
+        // matchCase), the query keeps its original case.
+        var searchText = matchCase || mode == SearchMode.Regex ? query : query.ToLowerInvariant();
         var matches = new List<int>(Math.Min(maxResults, 1024));
 
         // 快速路径：二字节索引加速 2+ 字符子串搜索（Contains 模式，不区分大小写）
@@ -378,21 +378,21 @@ public partial class CompactFileIndex
             List<int> candidates;
             var nameArray = EnsureNameCache();
 
-            if (lowerQuery.Length >= 2)
+            if (searchText.Length >= 2)
             {
                 // 2+ 字符：使用二字节索引获取候选（前置两字符的倒排列表）
                 var index = EnsureBigramIndex();
                 // Candidates come only from the query's first two characters, and the Contains
                 // check below confirms the whole query. For "abc", the list for "ab" is scanned
                 // and each name is tested for "abc".
-                var prefix = lowerQuery.Substring(0, 2);
+                var prefix = searchText.Substring(0, 2);
                 candidates = index.TryGetValue(prefix, out var cand) ? cand : new List<int>();
             }
-            else if (lowerQuery.Length == 1)
+            else if (searchText.Length == 1)
             {
                 // 1 字符：使用单字符索引缩小候选范围（O(1) 查找 vs O(n) 扫描）
                 EnsureBigramIndex(); // 确保 _unigramIndex 已构建
-                candidates = _unigramIndex != null && _unigramIndex.TryGetValue(lowerQuery[0], out var uniCand)
+                candidates = _unigramIndex != null && _unigramIndex.TryGetValue(searchText[0], out var uniCand)
                     ? uniCand : new List<int>();
             }
             else
@@ -409,7 +409,7 @@ public partial class CompactFileIndex
                 if (matches.Count >= maxResults) break;
                 if (!seen.Add(idx)) continue;
                 if (!PassesFileTypeFilter(idx, fileType)) continue;
-                if (nameArray[idx].Contains(lowerQuery)) matches.Add(idx);
+                if (nameArray[idx].Contains(searchText)) matches.Add(idx);
             }
         }
         else
@@ -426,9 +426,9 @@ public partial class CompactFileIndex
                     var target = matchPath ? GetFullPath(i) : nameArray[i];
                     bool match = mode switch
                     {
-                        SearchMode.Exact => matchWholeWord ? target == lowerQuery : target.Contains(lowerQuery),
-                        SearchMode.Regex => SafeRegexMatch(target, lowerQuery, matchCase: false),
-                        _ => target.Contains(lowerQuery)
+                        SearchMode.Exact => matchWholeWord ? target == searchText : target.Contains(searchText),
+                        SearchMode.Regex => SafeRegexMatch(target, searchText, matchCase: false),
+                        _ => target.Contains(searchText)
                     };
                     if (match) matches.Add(i);
                 }
@@ -445,9 +445,9 @@ public partial class CompactFileIndex
                     var target = matchPath ? GetFullPath(i) : originalName;
                     bool match = mode switch
                     {
-                        SearchMode.Exact => matchWholeWord ? target == lowerQuery : target.Contains(lowerQuery),
-                        SearchMode.Regex => SafeRegexMatch(target, lowerQuery, matchCase: true),
-                        _ => target.Contains(lowerQuery)
+                        SearchMode.Exact => matchWholeWord ? target == searchText : target.Contains(searchText),
+                        SearchMode.Regex => SafeRegexMatch(target, searchText, matchCase: true),
+                        _ => target.Contains(searchText)
                     };
                     if (match) matches.Add(i);
                 }
