@@ -247,8 +247,7 @@ public static class QueryMatcher
     private static bool MatchLen(FileItem file, string op, string value)
     {
         if (!int.TryParse(value, out int len)) return false;
-        var name = file.Name;
-        int nameLen = name.Length;
+        int nameLen = file.Name.Length;
         return op switch
         {
             ":" => nameLen == len,
