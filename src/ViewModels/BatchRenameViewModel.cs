@@ -131,15 +131,13 @@ public partial class BatchRenameViewModel : ObservableObject
             // Find/replace acts on the whole name, extension included (".dwg" -> ".pdf"); prefix,
             // numbering and suffix then go around the stem, before the extension.
             var replaced = string.IsNullOrEmpty(FindText) ? row.OriginalName : row.OriginalName.Replace(FindText, ReplaceText ?? "");
-            var orig = Path.GetFileNameWithoutExtension(replaced);
+            var stem = Path.GetFileNameWithoutExtension(replaced);
             var ext = Path.GetExtension(replaced);
-            var n = orig;
             // PadLeft never truncates: SeqStart 1 with padding 3 gives "001", and 1234 with
             // padding 3 stays "1234". With Prefix "A_" and stem "plan", row one becomes
             // "A_001plan.dwg".
             var seq = SeqPadding > 0 ? num.ToString().PadLeft(SeqPadding, '0') : "";
-            n = Prefix + seq + n + Suffix;
-            row.NewName = n + ext;
+            row.NewName = Prefix + seq + stem + Suffix + ext;
             row.Status = "Preview";
             num++;
         }
