@@ -473,7 +473,7 @@ public partial class GpsCalibrationWindow : Window
             var hex = $"#{c.R:X2}{c.G:X2}{c.B:X2}";
             TxtColor.Text = hex; UpdateColorPreview(hex);
         }
-        TxtAngle.Text = (line.Element.RenderTransform as RotateTransform) is RotateTransform rt ? rt.Angle.ToString("F1") : "0";
+        TxtAngle.Text = line.Element.RenderTransform is RotateTransform rt ? rt.Angle.ToString("F1") : "0";
         UpdatePositionInfo();
     }
 
