@@ -72,7 +72,7 @@ public class NearestResult
 }
 
 /// <summary>
-/// 主窗口 ViewModel — MVVM 数据绑定中枢 (Phase 0 骨架)
+/// 主窗口 ViewModel — MVVM 数据绑定中枢 (骨架)
 /// 所有 UI 状态通过此类管理，XAML 只做绑定，零业务逻辑。
 /// </summary>
 public partial class MainViewModel : ObservableObject
