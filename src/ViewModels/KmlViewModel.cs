@@ -641,14 +641,14 @@ public class KmlViewModel
         kml.AppendLine("  <Folder><name>数据源</name>");
         // Sources are deduplicated by coordinates, not name. Two sources at the same point appear
         // once, under the name met first.
-        var seenNames = new HashSet<string>();
+        var seenLocations = new HashSet<string>();
         foreach (var m in result.Matches)
         {
             foreach (var np in m.NearestPoints)
             {
                 string key = $"{np.Point.Latitude},{np.Point.Longitude}";
-                if (seenNames.Contains(key)) continue;
-                seenNames.Add(key);
+                if (seenLocations.Contains(key)) continue;
+                seenLocations.Add(key);
 
                 kml.AppendLine($"    <Placemark>");
                 kml.AppendLine($"      <name>{EscapeXml(np.Point.Name)}</name>");
