@@ -300,12 +300,12 @@ namespace LanriVik.Views
             var totalKeep = 0;
             foreach (var f in _mergeFiles)
             {
-                var i = PdfViewModel.GetPdfInfo(f);
-                if (i == null) continue;
-                var r = _removedPages.TryGetValue(f, out var rs) ? rs.Count : 0;
+                var info = PdfViewModel.GetPdfInfo(f);
+                if (info == null) continue;
+                var removedCount = _removedPages.TryGetValue(f, out var rs) ? rs.Count : 0;
                 // Files whose info cannot be read are left out of the count. The count is clamped
                 // so it never goes negative.
-                totalKeep += Math.Max(0, i.PageCount - r);
+                totalKeep += Math.Max(0, info.PageCount - removedCount);
             }
             Log($"开始合并: {_mergeFiles.Count} 个文件，保留 {totalKeep} 页");
 
@@ -568,7 +568,7 @@ namespace LanriVik.Views
         private void UpdateMergeInfo()
         {
             var total = 0;
-            foreach (var f in _mergeFiles) { var i = PdfViewModel.GetPdfInfo(f); if (i != null) total += i.PageCount; }
+            foreach (var f in _mergeFiles) { var info = PdfViewModel.GetPdfInfo(f); if (info != null) total += info.PageCount; }
             Log($"文件列表: {_mergeFiles.Count} 个文件，共 {total} 页");
         }
     }
