@@ -51,8 +51,7 @@ public class PdfViewModel
         {
             try
             {
-                var inputInfo = new FileInfo(inputPath);
-                var originalSize = inputInfo.Length;
+                var originalSize = new FileInfo(inputPath).Length;
                 Log($"正在压缩: {Path.GetFileName(inputPath)} ({originalSize / 1024}KB)");
 
                 // Any unlisted enum value falls back to the Medium settings, here and for the JPEG
@@ -105,8 +104,7 @@ public class PdfViewModel
                         {
                             bitmap.Encode(fs, SKEncodedImageFormat.Jpeg, jpegQuality);
                         }
-                        var tempFileInfo = new FileInfo(tempFile);
-                        Log($"JPEG 文件大小: {tempFileInfo.Length / 1024}KB");
+                        Log($"JPEG 文件大小: {new FileInfo(tempFile).Length / 1024}KB");
 
                         // The page keeps the source page's size in points (pixels * 72 / DPI),
                         // and the image is drawn over the whole page.
@@ -130,8 +128,7 @@ public class PdfViewModel
 
                 outputDoc.Save(outputPath);
 
-                var compressedInfo = new FileInfo(outputPath);
-                var compressedSize = compressedInfo.Length;
+                var compressedSize = new FileInfo(outputPath).Length;
                 // Percentage of size saved. For example, 2000KB shrunk to 500KB gives 75.0. It
                 // goes negative when the output is larger than the input.
                 var ratio = (1 - (double)compressedSize / originalSize) * 100;
